@@ -32,4 +32,21 @@ public static class Gunluk
         }
     }
 
+    /// <summary>Zaman damgalı bir satır ekler; yazılamazsa (kilit, yetki) sessizce geçer.</summary>
+    public static void Yaz(string metin)
+    {
+        lock (Kilit)
+        {
+            try
+            {
+                Directory.CreateDirectory(Ayarlar.Dizin);
+                using var akis = new FileStream(Dosya, FileMode.Append, FileAccess.Write, FileShare.ReadWrite | FileShare.Delete);
+                using var yazici = new StreamWriter(akis);
+                yazici.WriteLine($"{DateTime.Now:yyyy-MM-dd HH:mm:ss} {metin}");
+            }
+            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+            {
+            }
+        }
+    }
 }

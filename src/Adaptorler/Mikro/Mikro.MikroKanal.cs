@@ -5,7 +5,7 @@ namespace BrataDor.Adaptorler.Mikro;
 /// </summary>
 internal abstract class MikroKanal : IDisposable
 {
-    public abstract List<Kayit> Oku(string sql, params (string ad, object? deger)[] p);
+    public abstract List<Kayit> Oku(string sql, params (string Ad, object? Deger)[] p);
     public abstract void Dene();
 
     public abstract void CariAc(YeniCari c);
