@@ -1,3 +1,4 @@
+using System.ServiceProcess;
 using System.Text.Json;
 using BrataDor.Core;
 using BrataDor.Servis;
@@ -57,12 +58,18 @@ public sealed class CekirdekTestleri : Ortam
     }
 
     [Fact]
-    public void ServisDurumuYazilipOkunur()
+    public async Task ServisTetikDosyasiylaTurYaparDurumunuYazarVeDurduruluncaBiter()
     {
-        ConnectServisi.DurumYaz(new TurSonucu { Hata = true, Mesaj = "deneme", Aktarilan = 3 });
+        File.WriteAllText(ConnectServisi.TetikDosyasi, "1");
+        var servis = new ConnectServisi();
+        var calisma = Task.Run(() => ServiceBase.Run(servis));
+        for (var i = 0; i < 100 && ConnectServisi.DurumOku() == null; i++) await Task.Delay(100);
+        servis.Stop();
+        await calisma;
 
-        var durum = ConnectServisi.DurumOku()!;
-        Assert.Equal((true, "deneme", 3), (durum.Hata, durum.Mesaj, durum.Aktarilan));
+        Assert.StartsWith("Kurulum tamamlanmadı", ConnectServisi.DurumOku()!.Mesaj);
+        Assert.False(File.Exists(ConnectServisi.TetikDosyasi));
+        Assert.EndsWith("Servis durdu.", Gunluk.SonSatirlar(1)[0]);
     }
 
     [Fact]

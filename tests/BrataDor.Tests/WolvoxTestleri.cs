@@ -179,15 +179,15 @@ public sealed class WolvoxTestleri : Ortam
     [Fact]
     public async Task YillikVeritabanlariVeYeniYilaGecis()
     {
-        foreach (var ad in new[] { "WOLVOX8_001_2026_WOLVOX", "WOLVOX8_001_2024_WOLVOX", "WOLVOX8_002_2027_WOLVOX", "WOLVOX_YEDEK" })
+        foreach (var ad in new[] { "WOLVOX8_001_2026_WOLVOX", "WOLVOX8_001_2027_WOLVOX", "WOLVOX8_001_2024_WOLVOX", "WOLVOX8_002_2028_WOLVOX", "WOLVOX_YEDEK" })
             _motor.Olustur(ad, "wolvox");
         var tanim = new WolvoxTanimi();
-        Assert.Equal(["WOLVOX8_001_2024_WOLVOX", Vt, "WOLVOX8_001_2026_WOLVOX", "WOLVOX8_002_2027_WOLVOX"], tanim.Veritabanlari(_ayar));
-        Assert.Equal("WOLVOX8_001_2026_WOLVOX", tanim.YeniYilVeritabani(_ayar));
+        Assert.Equal(["WOLVOX8_001_2024_WOLVOX", Vt, "WOLVOX8_001_2026_WOLVOX", "WOLVOX8_001_2027_WOLVOX", "WOLVOX8_002_2028_WOLVOX"], tanim.Veritabanlari(_ayar));
+        Assert.Equal("WOLVOX8_001_2027_WOLVOX", tanim.YeniYilVeritabani(_ayar));
 
         await Asama("YeniYilKontrol", _ayar);
-        Assert.Equal("WOLVOX8_001_2026_WOLVOX", _ayar.Veritabani);
-        Assert.Equal("WOLVOX8_001_2026_WOLVOX", Ayarlar.Oku().Veritabani);
+        Assert.Equal("WOLVOX8_001_2027_WOLVOX", _ayar.Veritabani);
+        Assert.Equal("WOLVOX8_001_2027_WOLVOX", Ayarlar.Oku().Veritabani);
     }
 
     public override void Dispose()
