@@ -28,9 +28,9 @@ public sealed class MikroTestleri : Ortam
         Sql("""
             INSERT INTO DEPOLAR VALUES (1, 'Merkez'), (2, 'Şube');
             INSERT INTO KASALAR (kas_kod, kas_tip) VALUES ('NAKIT', 0);
-            INSERT INTO STOK_SATIS_FIYAT_LISTE_TANIMLARI VALUES (1, 'Satış', 0);
+            INSERT INTO STOK_SATIS_FIYAT_LISTE_TANIMLARI VALUES (1, 'Satış', 1);
             INSERT INTO STOKLAR (sto_kod, sto_isim, sto_birim1_ad, sto_toptan_vergi, sto_pasif_fl) VALUES ('A1', 'Kalem', 'Adet', 4, 0), ('B2', 'Defter', 'Adet', 3, 0), ('KARGO', 'Kargo', 'Adet', 4, 0);
-            INSERT INTO STOK_SATIS_FIYAT_LISTELERI (sfiyat_stokkod, sfiyat_listesirano, sfiyat_deposirano, sfiyat_birim_pntr, sfiyat_fiyati) VALUES ('A1', 1, 0, 1, 100), ('B2', 1, 0, 1, 50);
+            INSERT INTO STOK_SATIS_FIYAT_LISTELERI (sfiyat_stokkod, sfiyat_listesirano, sfiyat_deposirano, sfiyat_birim_pntr, sfiyat_fiyati) VALUES ('A1', 1, 0, 1, 120), ('B2', 1, 0, 1, 50);
             INSERT INTO STOK_HAREKETLERI (sth_stok_kod, sth_tip, sth_miktar, sth_giris_depo_no, sth_cikis_depo_no) VALUES ('A1', 0, 10, 1, 0);
             """);
         _api = new MikroApi(_motor, "api-anahtar", "SRV", "1234");
@@ -157,6 +157,7 @@ public sealed class MikroTestleri : Ortam
 
         var site = _magaza.Icerik();
         Assert.Equal(59.5m, (decimal)site["bakiyeler"]!["C1"]!);
+        // Liste 1 KDV dahil: 120, %20 KDV'den arındırılıp 100 gönderilir.
         var a1 = site["stoklar"]!["A1"]!;
         Assert.Equal((100m, 20m, 10m), ((decimal)a1["fiyat"]!, (decimal)a1["kdv"]!, (decimal)a1["depolar"]!["Merkez"]!));
         Assert.Null(site["stoklar"]!["KARGO"]);
