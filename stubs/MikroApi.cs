@@ -72,7 +72,7 @@ public sealed class MikroApi : IDisposable
                 case "CariKaydetV2":
                     foreach (var c in Dizi(m["cariler"]))
                     {
-                        if (Sorgu(o, "SELECT cari_kod FROM CARI_HESAPLAR WHERE cari_kod = @k", c["cari_kod"]) != null)
+                        if (o.Calistir("SELECT cari_kod FROM CARI_HESAPLAR WHERE cari_kod = @k", new Dictionary<string, object?> { ["@k"] = Deger(c["cari_kod"]) })[0].Satirlar.Count > 0)
                             throw new InvalidOperationException($"'{c["cari_kod"]}' kodlu cari zaten var.");
                         var adresler = Dizi(c["adres"]);
                         if (adresler.Count > 0) (c["cari_fatura_adres_no"], c["cari_sevk_adres_no"]) = (1, 1);
@@ -172,9 +172,6 @@ public sealed class MikroApi : IDisposable
     }
 
     private static List<JsonObject> Dizi(JsonNode? n) => n is JsonArray d ? d.OfType<JsonObject>().ToList() : [];
-
-    private static object? Sorgu(Oturum o, string sql, JsonNode? deger) =>
-        o.Calistir(sql, new Dictionary<string, object?> { ["@k"] = Deger(deger) })[0].Satirlar.FirstOrDefault()?[0];
 
     private static decimal Sayi(JsonNode? n) => n == null ? 0 : decimal.Parse(n.GetValueKind() == JsonValueKind.String ? (string)n! : n.ToJsonString(), NumberStyles.Float, Inv);
 

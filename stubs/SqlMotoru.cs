@@ -445,7 +445,7 @@ public sealed class Oturum : IDisposable
         var boy = Regex.Match(tip, @"\((\d+|max)\)", RegexOptions.IgnoreCase);
         return TipKoku(tip) switch
         {
-            "nvarchar" or "nchar" => boy.Success && boy.Groups[1].Value != "max" && boy.Groups[1].Value != "MAX" ? 2 * long.Parse(boy.Groups[1].Value, Inv) : -1,
+            "nvarchar" or "nchar" => boy.Success && char.IsDigit(boy.Groups[1].Value[0]) ? 2 * long.Parse(boy.Groups[1].Value, Inv) : -1,
             "varchar" or "char" or "varbinary" => boy.Success && char.IsDigit(boy.Groups[1].Value[0]) ? long.Parse(boy.Groups[1].Value, Inv) : -1,
             "ntext" or "text" => 16,
             "int" or "real" => 4, "smallint" => 2, "tinyint" or "bit" => 1, "uniqueidentifier" => 16,
