@@ -114,6 +114,12 @@ public sealed class Eslestirici
             sonuc.Mesaj = "Beklenmeyen hata: " + ex.Message;
             Gunluk.Yaz(ex.ToString());
         }
+        catch
+        {
+            // Cancellation leaves the round here; the store client is released before it goes.
+            magaza?.Dispose();
+            throw;
+        }
 
         Gunluk.Yaz((sonuc.Hata ? "HATA " : "") + sonuc.Mesaj);
 
@@ -138,8 +144,11 @@ public sealed class Eslestirici
             {
                 // Tur sonucunun siteye ulaşamaması turu bozmamalı.
             }
-            // Disposed only after the summary call, because that call still needs the client.
-            magaza.Dispose();
+            finally
+            {
+                // Disposed only after the summary call, because that call still needs the client.
+                magaza.Dispose();
+            }
         }
         return sonuc;
     }
@@ -213,9 +222,9 @@ public sealed class Eslestirici
     /// <summary>Son aktarılandan sonraki carileri 200'lük gruplarla siteye yollar; her gruptan sonra son cari numarasını kaydeder.</summary>
     private static async Task<int> CarileriAktar(Ayarlar ayar, IMuhasebeAdaptoru adaptor, MagazaApi magaza, CancellationToken iptal)
     {
-        // Accounts arrive in ascending number order is not guaranteed here, so the saved position
-        // uses the maximum number of each batch.
-        var cariler = adaptor.Cariler(ayar.SonAktarilanCariNo);
+        // The adaptor does not guarantee ascending number order, so the accounts are sorted here:
+        // each batch's maximum is then the saved position, and it never moves backwards.
+        var cariler = adaptor.Cariler(ayar.SonAktarilanCariNo).OrderBy(c => c.No);
         var toplam = 0;
 
         foreach (var grup in cariler.Chunk(200))

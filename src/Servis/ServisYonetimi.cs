@@ -228,18 +228,29 @@ public static class ServisYonetimi
     }
 
     /// <summary>Ayar klasörü yalnız yöneticilere yazılabilir kalıyordu; uygulama yönetici değilken
-    /// günlük ve ayar yazamıyordu.</summary>
+    /// günlük ve ayar yazamıyordu. Yazma izni yalnız kurulumu yapan kullanıcıya (klasörün sahibi ve
+    /// yükseltilen hesap) verilir. ProgramData'dan miras gelen, her kullanıcıya okuma izni kaldırılır:
+    /// parolalar, bu makinedeki her hesabın açabildiği makine anahtarıyla şifreli.</summary>
     private static void KlasorIzni()
     {
         var klasor = new DirectoryInfo(Ayarlar.Dizin);
         klasor.Create();
         System.Security.AccessControl.DirectorySecurity guvenlik = klasor.GetAccessControl();
-        guvenlik.AddAccessRule(new System.Security.AccessControl.FileSystemAccessRule(
-            new System.Security.Principal.SecurityIdentifier(System.Security.Principal.WellKnownSidType.BuiltinUsersSid, null),
-            System.Security.AccessControl.FileSystemRights.Modify,
-            System.Security.AccessControl.InheritanceFlags.ContainerInherit | System.Security.AccessControl.InheritanceFlags.ObjectInherit,
-            System.Security.AccessControl.PropagationFlags.None,
-            System.Security.AccessControl.AccessControlType.Allow));
+        guvenlik.SetAccessRuleProtection(true, false);
+        guvenlik.PurgeAccessRules(new System.Security.Principal.SecurityIdentifier(System.Security.Principal.WellKnownSidType.BuiltinUsersSid, null));
+        foreach (var (kim, hak) in new (System.Security.Principal.IdentityReference, System.Security.AccessControl.FileSystemRights)[]
+        {
+            (new System.Security.Principal.SecurityIdentifier(System.Security.Principal.WellKnownSidType.LocalSystemSid, null), System.Security.AccessControl.FileSystemRights.FullControl),
+            (new System.Security.Principal.SecurityIdentifier(System.Security.Principal.WellKnownSidType.BuiltinAdministratorsSid, null), System.Security.AccessControl.FileSystemRights.FullControl),
+            (guvenlik.GetOwner(typeof(System.Security.Principal.SecurityIdentifier))!, System.Security.AccessControl.FileSystemRights.Modify),
+            (System.Security.Principal.WindowsIdentity.GetCurrent().User!, System.Security.AccessControl.FileSystemRights.Modify),
+        })
+            guvenlik.AddAccessRule(new System.Security.AccessControl.FileSystemAccessRule(
+                kim,
+                hak,
+                System.Security.AccessControl.InheritanceFlags.ContainerInherit | System.Security.AccessControl.InheritanceFlags.ObjectInherit,
+                System.Security.AccessControl.PropagationFlags.None,
+                System.Security.AccessControl.AccessControlType.Allow));
         klasor.SetAccessControl(guvenlik);
     }
 

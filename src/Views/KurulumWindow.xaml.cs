@@ -173,10 +173,11 @@ public partial class KurulumWindow : Window
                 }
                 else
                 {
+                    // The depot and cash-desk lists are loaded once, on leaving step 4, because
+                    // filling them needs a live connection to the program; if that fails, the
+                    // wizard stays on step 4.
+                    if (_adim == 4) ListeleriDoldur();
                     _adim++;
-                    // The depot and cash-desk lists are loaded once, on entering step 5, because
-                    // filling them needs a live connection to the program.
-                    if (_adim == 5) ListeleriDoldur();
                     Goster();
                 }
             }

@@ -182,6 +182,23 @@ public sealed class MikroTestleri : Ortam
     }
 
     [Fact]
+    public async Task SirasizGelenCarilerdeKonumGeriGitmez()
+    {
+        _ayar = new Ayarlar();
+        var adaptor = DispatchProxy.Create<IMuhasebeAdaptoru, SirasizCariAdaptoru>();
+
+        Assert.Equal(201, await Asama("CarileriAktar", _ayar, adaptor, _site, CancellationToken.None));
+        Assert.Equal(201L, Ayarlar.Oku().SonAktarilanCariNo);
+    }
+
+    /// <summary>Carilerini numaraları büyükten küçüğe veren muhasebe programı.</summary>
+    public class SirasizCariAdaptoru : DispatchProxy
+    {
+        protected override object? Invoke(MethodInfo? yontem, object?[]? a) =>
+            Enumerable.Range(1, 201).Reverse().Select(n => new MuhasebeCarisi { No = n, Kod = "C" + n }).ToList();
+    }
+
+    [Fact]
     public async Task YanlisSifreYaDaAnahtarKullanicininAnlayacagiHataVerir()
     {
         Adaptor("api");

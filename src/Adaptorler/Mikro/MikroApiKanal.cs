@@ -39,16 +39,17 @@ internal sealed class MikroApiKanal : MikroKanal
 
     public override List<Kayit> Oku(string sql, params (string Ad, object? Deger)[] p)
     {
-        // Longer names are substituted first so that a short name cannot replace the leading part
-        // of a longer one (e.g. @id inside @idx); the \b boundary also keeps @id from matching
-        // @idx. Each value is turned into a SQL literal, because the SQL travels as text inside
-        // the JSON body.
-        foreach (var (ad, deger) in p.OrderByDescending(x => x.Ad.Length))              // parametreleri güvenli biçimde göm
+        // All names are substituted in one pass, longer names tried first so that a short name
+        // cannot replace the leading part of a longer one (e.g. @id inside @idx); the \b boundary
+        // also keeps @id from matching @idx, and a value already put in is never searched again
+        // (an e-mail such as a@idx.com stays as it is). Each value is turned into a SQL literal,
+        // because the SQL travels as text inside the JSON body.
+        if (p.Length > 0)              // parametreleri güvenli biçimde göm
         {
-            var literal = Literal(deger);
+            var literaller = p.DistinctBy(x => x.Ad).ToDictionary(x => x.Ad, x => Literal(x.Deger));
             // The replacement is passed as a delegate so that '$' characters in the literal are
             // not read as regex substitution tokens.
-            sql = System.Text.RegularExpressions.Regex.Replace(sql, "@" + System.Text.RegularExpressions.Regex.Escape(ad) + @"\b", _ => literal);
+            sql = System.Text.RegularExpressions.Regex.Replace(sql, "@(" + string.Join("|", literaller.Keys.OrderByDescending(ad => ad.Length).Select(System.Text.RegularExpressions.Regex.Escape)) + @")\b", m => literaller[m.Groups[1].Value]);
         }
 
         var yanit = Cagir("SqlVeriOkuV2", new Dictionary<string, object?> { ["SQLSorgu"] = sql }, ustDuzey: true);

@@ -417,14 +417,16 @@ internal sealed class MikroDbKanal : MikroKanal
     private static object? Varsayilan(int tip)
     {
         // The switch keys are sys.types system_type_id values. Text types get "", numeric types
-        // get 0, bit gets false, date types get BosTarih and uniqueidentifier gets Guid.Empty. Any
-        // other type falls back to NULL.
+        // get 0, bit gets false, date types get BosTarih (smalldatetime, which cannot hold dates
+        // before 1900, gets 1900-01-01) and uniqueidentifier gets Guid.Empty. Any other type falls
+        // back to NULL.
         return tip switch
         {
             35 or 99 or 167 or 175 or 231 or 239 => "",
             48 or 52 or 56 or 59 or 60 or 62 or 106 or 108 or 122 or 127 => 0,
             104 => false,
-            40 or 42 or 43 or 58 or 61 => BosTarih,
+            40 or 42 or 43 or 61 => BosTarih,
+            58 => new DateTime(1900, 1, 1),
             36 => Guid.Empty,
             _ => DBNull.Value,
         };
