@@ -7,14 +7,14 @@ namespace BrataDor.Adaptorler.Mikro;
 public sealed class MikroAdaptoru : IMuhasebeAdaptoru, IDisposable
 {
     private readonly Ayarlar _ayar;
-    private readonly MikroKanal _k;
+    private readonly MikroKanal _kanal;
     private Dictionary<int, string>? _depolar;
     private List<(int Pntr, decimal Oran)>? _vergiler;
 
     public MikroAdaptoru(Ayarlar ayar)
     {
         _ayar = ayar;
-        _k = ayar.MikroYontem == "db"
+        _kanal = ayar.MikroYontem == "db"
             ? new MikroDbKanal(ayar)
             : new MikroApiKanal(ayar);
     }
@@ -27,8 +27,8 @@ public sealed class MikroAdaptoru : IMuhasebeAdaptoru, IDisposable
 
     public void Dene()
     {
-        _k.Dene();
-        var tablolar = _k.Oku(
+        _kanal.Dene();
+        var tablolar = _kanal.Oku(
             "SELECT COUNT(*) AS n FROM sys.tables WHERE name IN ('CARI_HESAPLAR','CARI_HESAP_HAREKETLERI','STOKLAR','STOK_HAREKETLERI','DEPOLAR','KASALAR','VERILEN_TEKLIFLER')");
         // All seven tables must exist; a count other than 7 means the chosen database is not a
         // company database of this ERP.
@@ -40,12 +40,12 @@ public sealed class MikroAdaptoru : IMuhasebeAdaptoru, IDisposable
     /// Store list is cached for the adapter's lifetime; stores added in the ERP later are seen only
     /// by a new adapter. A blank name falls back to the number as text.
     /// </summary>
-    private Dictionary<int, string> DepoListesi() => _depolar ??= _k.Oku("SELECT dep_no, dep_adi FROM DEPOLAR ORDER BY dep_no")
+    private Dictionary<int, string> DepoListesi() => _depolar ??= _kanal.Oku("SELECT dep_no, dep_adi FROM DEPOLAR ORDER BY dep_no")
         .ToDictionary(x => (int)x.Tam("dep_no"), x => string.IsNullOrEmpty(x.Metin("dep_adi")) ? x.Metin("dep_no") : x.Metin("dep_adi"));
 
     public List<string> Depolar() => DepoListesi().Values.ToList();
 
-    public List<string> Kasalar() => _k
+    public List<string> Kasalar() => _kanal
         .Oku("SELECT kas_kod FROM KASALAR WHERE kas_tip = 0 ORDER BY kas_kod")
         .Select(x => x.Metin("kas_kod"))
         .Where(x => x != "")
@@ -54,13 +54,13 @@ public sealed class MikroAdaptoru : IMuhasebeAdaptoru, IDisposable
     public List<MuhasebeStogu> Stoklar(bool yalnizWebdeGorunsun)
     {
         // Fiyat listesi 1 KDV dahil mi?
-        var dahil = _k.Oku("SELECT TOP 1 CAST(sfl_kdvdahil AS int) AS d FROM STOK_SATIS_FIYAT_LISTE_TANIMLARI WHERE sfl_sirano = 1");
+        var dahil = _kanal.Oku("SELECT TOP 1 CAST(sfl_kdvdahil AS int) AS d FROM STOK_SATIS_FIYAT_LISTE_TANIMLARI WHERE sfl_sirano = 1");
         // Only an explicit value of 1 marks list 1 as VAT-inclusive; a missing definition row
         // counts as exclusive.
         var fiyatListesiKdvDahil = dahil.Count == 1 && dahil[0].Tam("d") == 1;
 
         var urunler = new Dictionary<string, MuhasebeStogu>(StringComparer.OrdinalIgnoreCase);
-        foreach (var r in _k.Oku($@"SELECT S.sto_kod, S.sto_isim, S.sto_birim1_ad, dbo.fn_VergiYuzde(S.sto_toptan_vergi) AS kdv,
+        foreach (var r in _kanal.Oku($@"SELECT S.sto_kod, S.sto_isim, S.sto_birim1_ad, dbo.fn_VergiYuzde(S.sto_toptan_vergi) AS kdv,
                 (SELECT TOP 1 B.bar_kodu FROM BARKOD_TANIMLARI B WHERE B.bar_stokkodu = S.sto_kod ORDER BY B.bar_master DESC, B.bar_create_date) AS barkod,
                 (SELECT TOP 1 F.sfiyat_fiyati FROM STOK_SATIS_FIYAT_LISTELERI F WHERE F.sfiyat_stokkod = S.sto_kod AND F.sfiyat_listesirano = 1 AND F.sfiyat_deposirano = 0 ORDER BY F.sfiyat_birim_pntr) AS fiyat
             FROM STOKLAR S WHERE S.sto_pasif_fl = 0 AND S.sto_kod <> ''{(yalnizWebdeGorunsun ? " AND S.sto_webe_gonderilecek_fl = 1" : "")}"))
@@ -81,7 +81,7 @@ public sealed class MikroAdaptoru : IMuhasebeAdaptoru, IDisposable
         }
 
         var depolar = DepoListesi();
-        foreach (var r in _k.Oku(@"SELECT sho_StokKodu, sho_Depo, SUM(sho_GirisNormal + sho_GirisIade - sho_CikisNormal - sho_CikisIade) AS miktar
+        foreach (var r in _kanal.Oku(@"SELECT sho_StokKodu, sho_Depo, SUM(sho_GirisNormal + sho_GirisIade - sho_CikisNormal - sho_CikisIade) AS miktar
             FROM STOK_HAREKETLERI_OZET GROUP BY sho_StokKodu, sho_Depo"))
         {
             // Movements for passive or filtered-out stocks, or for unknown stores, are skipped
@@ -93,7 +93,7 @@ public sealed class MikroAdaptoru : IMuhasebeAdaptoru, IDisposable
         return urunler.Values.ToList();
     }
 
-    public List<MuhasebeCarisi> Cariler(long sonrakiNo) => _k.Oku(@"SELECT * FROM (SELECT C.cari_kod, C.cari_unvan1, C.cari_unvan2, C.cari_EMail, C.cari_CepTel, C.cari_vdaire_adi, C.cari_vdaire_no,
+    public List<MuhasebeCarisi> Cariler(long sonrakiNo) => _kanal.Oku(@"SELECT * FROM (SELECT C.cari_kod, C.cari_unvan1, C.cari_unvan2, C.cari_EMail, C.cari_CepTel, C.cari_vdaire_adi, C.cari_vdaire_no,
                 A.adr_cadde, A.adr_sokak, A.adr_il, A.adr_ilce, A.adr_tel_no1,
                 CAST(DATEDIFF(SECOND, '20000101', C.cari_create_date) AS bigint) * 1000 + DATEPART(MILLISECOND, C.cari_create_date) AS no
             FROM CARI_HESAPLAR C LEFT JOIN CARI_HESAP_ADRESLERI A ON A.adr_cari_kod = C.cari_kod AND A.adr_adres_no = C.cari_fatura_adres_no
@@ -116,14 +116,14 @@ public sealed class MikroAdaptoru : IMuhasebeAdaptoru, IDisposable
     public Dictionary<string, decimal> Bakiyeler()
     {
         var sozluk = new Dictionary<string, decimal>(StringComparer.OrdinalIgnoreCase);
-        foreach (var r in _k.Oku("SELECT cho_CariKodu, SUM(cho_Ana_Borc - cho_Ana_Alacak) AS bakiye FROM CARI_HESAP_HAREKETLERI_OZET WHERE cho_Cinsi = 0 GROUP BY cho_CariKodu"))
+        foreach (var r in _kanal.Oku("SELECT cho_CariKodu, SUM(cho_Ana_Borc - cho_Ana_Alacak) AS bakiye FROM CARI_HESAP_HAREKETLERI_OZET WHERE cho_Cinsi = 0 GROUP BY cho_CariKodu"))
             sozluk[r.Metin("cho_CariKodu")] = Math.Round(r.Sayi("bakiye"), 2);
         return sozluk;
     }
 
     private string? CariBul(string kolon, string deger)
     {
-        var r = _k.Oku($"SELECT TOP 1 cari_kod FROM CARI_HESAPLAR WHERE {kolon} = @d ORDER BY cari_create_date",
+        var r = _kanal.Oku($"SELECT TOP 1 cari_kod FROM CARI_HESAPLAR WHERE {kolon} = @d ORDER BY cari_create_date",
             ("d", deger));
         return r.Count == 1 ? r[0].Metin("cari_kod") : null;
     }
@@ -132,18 +132,18 @@ public sealed class MikroAdaptoru : IMuhasebeAdaptoru, IDisposable
     {
         if (!string.IsNullOrWhiteSpace(m.CariKodu))
         {
-            var var = CariBul("cari_kod", m.CariKodu.Trim());
-            if (var != null)
-                return var;
+            var bulunan = CariBul("cari_kod", m.CariKodu.Trim());
+            if (bulunan != null)
+                return bulunan;
         }
         // A code with no store customer id is taken as an ERP-defined account: it is never matched
         // by email and its code is used as given even when not found.
         var mikroTanimi = m.CustomerId == 0 && !string.IsNullOrWhiteSpace(m.CariKodu);
         if (!mikroTanimi && !string.IsNullOrWhiteSpace(m.Email))
         {
-            var var = CariBul("cari_EMail", m.Email.Trim());
-            if (var != null)
-                return var;
+            var bulunan = CariBul("cari_EMail", m.Email.Trim());
+            if (bulunan != null)
+                return bulunan;
         }
         // Müşteri numarası olmadan bir cari kodu geldiyse kodu aynen kullan.
         var kod = mikroTanimi ? Kirp(m.CariKodu.Trim(), 25) : onEk + m.CustomerId.ToString("D6");
@@ -151,7 +151,7 @@ public sealed class MikroAdaptoru : IMuhasebeAdaptoru, IDisposable
             for (var i = 2; CariBul("cari_kod", kod) != null; i++)
                 kod = onEk + m.CustomerId.ToString("D6") + "-" + i;
         var (telefon, faks) = Telefon(m.Telefon);
-        _k.CariAc(new YeniCari(kod,
+        _kanal.CariAc(new YeniCari(kod,
             Kirp(m.Unvan != "" ? m.Unvan : m.AdSoyad, 254),
             Kirp(m.Email.Trim(), 254),
             telefon, faks,
@@ -197,7 +197,7 @@ public sealed class MikroAdaptoru : IMuhasebeAdaptoru, IDisposable
             // Blank values skip a query; the third query searches barcodes with the stock code as
             // a fallback.
             if (string.IsNullOrWhiteSpace(deger)) continue;
-            var sonuc = _k.Oku(sql, ("d", deger.Trim()));
+            var sonuc = _kanal.Oku(sql, ("d", deger.Trim()));
             if (sonuc.Count == 1)
                 return new Stok(sonuc[0].Metin("sto_kod"), sonuc[0].Metin("sto_isim"), sonuc[0].Sayi("kdv"), (int)sonuc[0].Tam("sto_toptan_vergi"));
         }
@@ -216,7 +216,7 @@ public sealed class MikroAdaptoru : IMuhasebeAdaptoru, IDisposable
         var fiyat = kdvDahil && satir.KdvOrani == 0 ? satir.BirimFiyat / (1 + kdv / 100m) : satir.BirimFiyat;
         var ad = Kirp(satir.Ad.Trim() != "" ? satir.Ad.Trim() : kod, 254);
         var pntr = Vergi(kdv);
-        _k.StokAc(new YeniStok(kod, ad, Kirp((satir.Barkod ?? "").Trim(), 50), pntr, kdv, fiyat));
+        _kanal.StokAc(new YeniStok(kod, ad, Kirp((satir.Barkod ?? "").Trim(), 50), pntr, kdv, fiyat));
         Gunluk.Yaz($"Mikro'da stok kartı açıldı: {kod} ({satir.Ad})");
         return new Stok(kod, ad, kdv, pntr);
     }
@@ -226,7 +226,7 @@ public sealed class MikroAdaptoru : IMuhasebeAdaptoru, IDisposable
     {
         // The codes 1–20 are mapped to their rates once and cached; rates are compared rounded to
         // 2 places.
-        _vergiler ??= _k.Oku("SELECT v.p, dbo.fn_VergiYuzde(v.p) AS y FROM (VALUES (1),(2),(3),(4),(5),(6),(7),(8),(9),(10),(11),(12),(13),(14),(15),(16),(17),(18),(19),(20)) v(p) ORDER BY v.p")
+        _vergiler ??= _kanal.Oku("SELECT v.p, dbo.fn_VergiYuzde(v.p) AS y FROM (VALUES (1),(2),(3),(4),(5),(6),(7),(8),(9),(10),(11),(12),(13),(14),(15),(16),(17),(18),(19),(20)) v(p) ORDER BY v.p")
             .Select(x => ((int)x.Tam("p"), x.Sayi("y"))).ToList();
         foreach (var (p, y) in _vergiler)
             if (Math.Round(y, 2) == Math.Round(oran, 2))
@@ -268,7 +268,7 @@ public sealed class MikroAdaptoru : IMuhasebeAdaptoru, IDisposable
     }
 
     /// <summary>Belge satırı: satır tutarı ve KDV tutarı hesaplanır.</summary>
-    private BelgeSatiri Satir_(Stok stok, decimal miktar, decimal netFiyat, decimal kdvOrani)
+    private BelgeSatiri SatirHesapla(Stok stok, decimal miktar, decimal netFiyat, decimal kdvOrani)
     {
         var tutar = Math.Round(miktar * netFiyat, 2);
         return new BelgeSatiri(stok.Kod, miktar, netFiyat, tutar, Vergi(kdvOrani),
@@ -282,7 +282,7 @@ public sealed class MikroAdaptoru : IMuhasebeAdaptoru, IDisposable
         var faturaNo = $"{seri}-{sira}";
 
         // İdempotent: aynı sipariş için iki kez yazma
-        if (_k.Oku("SELECT TOP 1 1 AS v FROM CARI_HESAP_HAREKETLERI WHERE cha_evrak_tip = 63 AND cha_evrakno_seri = @s AND cha_evrakno_sira = @n", ("s", seri), ("n", sira)).Count > 0)
+        if (_kanal.Oku("SELECT TOP 1 1 AS v FROM CARI_HESAP_HAREKETLERI WHERE cha_evrak_tip = 63 AND cha_evrakno_seri = @s AND cha_evrakno_sira = @n", ("s", seri), ("n", sira)).Count > 0)
             return faturaNo;
 
         CariZorunlu(cariKodu);
@@ -310,9 +310,9 @@ public sealed class MikroAdaptoru : IMuhasebeAdaptoru, IDisposable
             // Only when the marketplace line has no VAT rate and the card has one: the gross price
             // is divided back, e.g. 120 at 20% becomes 100 before the discount factor is applied.
             if (kdvDahil && kdv == 0 && kart.Kdv > 0) { kdv = kart.Kdv; birim /= 1 + kdv / 100m; }
-            // Net price is rounded to 4 places but the line amount and VAT in Satir_ to 2, so the
+            // Net price is rounded to 4 places but the line amount and VAT in SatirHesapla to 2, so the
             // invoice total can differ from the web total by small cents.
-            satirlar.Add(Satir_(kart, t.Miktar, Math.Round(birim * yayilma, 4), kdv));
+            satirlar.Add(SatirHesapla(kart, t.Miktar, Math.Round(birim * yayilma, 4), kdv));
         }
 
         // Nakliye satırı
@@ -322,7 +322,7 @@ public sealed class MikroAdaptoru : IMuhasebeAdaptoru, IDisposable
             {
                 var kargo = StokBul(ayar.KargoKodu, null);
                 if (kargo != null)
-                    satirlar.Add(Satir_(kargo, 1, toplam.Tutar, kargo.Kdv));
+                    satirlar.Add(SatirHesapla(kargo, 1, toplam.Tutar, kargo.Kdv));
                 else
                     yazilmayanlar.Add($"{toplam.Baslik} {toplam.Tutar:0.00}");
             }
@@ -343,7 +343,7 @@ public sealed class MikroAdaptoru : IMuhasebeAdaptoru, IDisposable
 
         // The store is resolved only now, after all lines are built, so an unknown store falls
         // back to the default or lowest-numbered one rather than failing.
-        _k.FaturaYaz(new FaturaBelgesi(seri, sira, Kirp("WEB" + s.SiparisNo, 50), s.Tarih, cariKodu, Kirp(aciklama, 254), DepoSec(s.TeslimDepo), satirlar));
+        _kanal.FaturaYaz(new FaturaBelgesi(seri, sira, Kirp("WEB" + s.SiparisNo, 50), s.Tarih, cariKodu, Kirp(aciklama, 254), DepoSec(s.TeslimDepo), satirlar));
         return faturaNo;
     }
 
@@ -352,7 +352,7 @@ public sealed class MikroAdaptoru : IMuhasebeAdaptoru, IDisposable
     {
         var belgeNo = Kirp("WEBT" + th.HareketId, 50);
         // İdempotent: aynı tahsilat Mikro'da zaten varsa ikinci kez yazma.
-        if (_k.Oku("SELECT TOP 1 1 AS v FROM CARI_HESAP_HAREKETLERI WHERE cha_evrak_tip = 2 AND cha_belge_no = @b AND cha_kod = @c", ("b", belgeNo), ("c", cariKodu)).Count > 0)
+        if (_kanal.Oku("SELECT TOP 1 1 AS v FROM CARI_HESAP_HAREKETLERI WHERE cha_evrak_tip = 2 AND cha_belge_no = @b AND cha_kod = @c", ("b", belgeNo), ("c", cariKodu)).Count > 0)
             return belgeNo;
 
         CariZorunlu(cariKodu);
@@ -362,7 +362,7 @@ public sealed class MikroAdaptoru : IMuhasebeAdaptoru, IDisposable
                    ?? throw new BaglantiHatasi("Mikro'da kasa tanımlı değil; tahsilat yazılamadı. Mikro'da bir nakit kasası açın.");
 
         var aciklama = "Web tahsilat (" + (th.OdemeSekli != "" ? th.OdemeSekli : "ödeme") + ")" + (th.SiparisNo > 0 ? $" sipariş #{th.SiparisNo}" : "");
-        _k.TahsilatYaz(new TahsilatBelgesi(Seri, belgeNo, th.Tarih, cariKodu, kasa, th.Tutar, Kirp(aciklama, 254)));
+        _kanal.TahsilatYaz(new TahsilatBelgesi(Seri, belgeNo, th.Tarih, cariKodu, kasa, th.Tutar, Kirp(aciklama, 254)));
         return belgeNo;
     }
 
@@ -370,7 +370,7 @@ public sealed class MikroAdaptoru : IMuhasebeAdaptoru, IDisposable
     public string TeklifYaz(Teklif tk, string cariKodu, Ayarlar ayar)
     {
         var belgeNo = Kirp("WEB" + Regex.Replace(tk.TeklifNo, @"[^A-Za-z0-9]", ""), 50);
-        if (_k.Oku("SELECT TOP 1 1 AS v FROM VERILEN_TEKLIFLER WHERE tkl_belge_no = @b", ("b", belgeNo)).Count > 0)
+        if (_kanal.Oku("SELECT TOP 1 1 AS v FROM VERILEN_TEKLIFLER WHERE tkl_belge_no = @b", ("b", belgeNo)).Count > 0)
             return belgeNo;
 
         CariZorunlu(cariKodu);
@@ -378,10 +378,10 @@ public sealed class MikroAdaptoru : IMuhasebeAdaptoru, IDisposable
         {
             var kart = StokBul(satir.StokKodu, satir.Barkod)
                        ?? throw new BaglantiHatasi($"Mikro'da stok bulunamadı: {satir.StokKodu} ({satir.Ad}).");
-            return Satir_(kart, satir.Miktar, Math.Round(satir.BirimFiyat * (1 - tk.IskontoOrani / 100m), 4), tk.KdvOrani);
+            return SatirHesapla(kart, satir.Miktar, Math.Round(satir.BirimFiyat * (1 - tk.IskontoOrani / 100m), 4), tk.KdvOrani);
         }).ToList();
         var aciklama = tk.IskontoOrani > 0 ? $"Web teklif {tk.TeklifNo} | İskonto %{tk.IskontoOrani:0.##} fiyatlara işlendi" : "Web teklif " + tk.TeklifNo;
-        _k.TeklifYaz(new TeklifBelgesi(Seri, belgeNo, tk.Tarih, cariKodu, aciklama, satirlar));
+        _kanal.TeklifYaz(new TeklifBelgesi(Seri, belgeNo, tk.Tarih, cariKodu, aciklama, satirlar));
         return belgeNo;
     }
 
@@ -402,7 +402,7 @@ public sealed class MikroAdaptoru : IMuhasebeAdaptoru, IDisposable
             sira = int.Parse(cozum.Groups[2].Value);
         }
         var faturaNo = $"{seri}-{sira}";
-        var fat = _k.Oku("SELECT TOP 1 cha_Guid FROM CARI_HESAP_HAREKETLERI WHERE cha_evrak_tip = 63 AND cha_evrakno_seri = @s AND cha_evrakno_sira = @n", ("s", seri), ("n", sira));
+        var fat = _kanal.Oku("SELECT TOP 1 cha_Guid FROM CARI_HESAP_HAREKETLERI WHERE cha_evrak_tip = 63 AND cha_evrakno_seri = @s AND cha_evrakno_sira = @n", ("s", seri), ("n", sira));
         if (fat.Count != 1)
         {
             Gunluk.Yaz($"Uyarı: iptal edilen sipariş #{ip.SiparisNo} için Mikro'da {faturaNo} faturası bulunamadı; işlem yapılmadı.");
@@ -411,13 +411,13 @@ public sealed class MikroAdaptoru : IMuhasebeAdaptoru, IDisposable
         var guid = fat[0].Metin("cha_Guid");
 
         // E-belge olarak gönderilmiş fatura silinmez.
-        var edefter = _k.Oku("SELECT COUNT(*) AS n FROM E_FATURA_DETAYLARI WHERE efd_fat_uid = @g", ("g", guid));
+        var ebelge = _kanal.Oku("SELECT COUNT(*) AS n FROM E_FATURA_DETAYLARI WHERE efd_fat_uid = @g", ("g", guid));
         // A count above zero means the invoice was sent as an e-document; deleting it is refused
         // and the user is asked to issue a return invoice instead.
-        if (edefter.Count == 1 && edefter[0].Tam("n") > 0)
+        if (ebelge.Count == 1 && ebelge[0].Tam("n") > 0)
             throw new BaglantiHatasi($"{faturaNo} faturası e-belge olarak gönderilmiş; Mikro'da silinemez. Sipariş iptali için Mikro'da iade faturası kesin.");
 
-        _k.FaturaSil(seri, sira, guid);
+        _kanal.FaturaSil(seri, sira, guid);
         return faturaNo;
     }
 
@@ -434,7 +434,7 @@ public sealed class MikroAdaptoru : IMuhasebeAdaptoru, IDisposable
         var artis = d.Fark > 0;
         // A positive difference goes in as type 12, a negative one as type 0 with the out flag
         // set; the quantity is always the absolute value.
-        _k.StokFisiYaz(new StokFisi(artis ? 12 : 0, !artis ? 1 : 0, 0,
+        _kanal.StokFisiYaz(new StokFisi(artis ? 12 : 0, !artis ? 1 : 0, 0,
             Seri, belge, d.Tarih, $"Web panel stok düzeltmesi ({d.Onceki:0.##} → {d.Sonraki:0.##})",
             stok.Kod, Math.Abs(d.Fark), stok.KdvPntr, depo, depo));
         return belge;
@@ -452,7 +452,7 @@ public sealed class MikroAdaptoru : IMuhasebeAdaptoru, IDisposable
         if (tr.Miktar <= 0 || kaynak == hedef) return belge;
         var aciklama = "Web panel depo transferi" + (tr.Aciklama.Trim() is { Length: > 0 } a ? ": " + a : "");
         // The argument order is target then source, the reverse of the local variable order.
-        _k.StokFisiYaz(new StokFisi(2, 2, 6, Seri, belge, tr.Tarih, Kirp(aciklama, 100), stok.Kod, tr.Miktar, stok.KdvPntr, hedef, kaynak));
+        _kanal.StokFisiYaz(new StokFisi(2, 2, 6, Seri, belge, tr.Tarih, Kirp(aciklama, 100), stok.Kod, tr.Miktar, stok.KdvPntr, hedef, kaynak));
         return belge;
     }
 
@@ -460,10 +460,10 @@ public sealed class MikroAdaptoru : IMuhasebeAdaptoru, IDisposable
     /// The type list is concatenated into SQL, so it must only ever come from the fixed literals in
     /// this class.
     /// </summary>
-    private bool FisVar(string belge, string evrakTipleri) => _k.Oku(
+    private bool FisVar(string belge, string evrakTipleri) => _kanal.Oku(
         "SELECT TOP 1 1 AS v FROM STOK_HAREKETLERI WHERE sth_belge_no = @b AND sth_evraktip IN (" + evrakTipleri + ")", ("b", belge)).Count > 0;
 
     private static string Kirp(string s, int n) => s.Length <= n ? s : s[..n];
 
-    public void Dispose() => _k.Dispose();
+    public void Dispose() => _kanal.Dispose();
 }
