@@ -21,7 +21,7 @@ namespace BrataDor.Adaptorler.Mikro;
 /// </summary>
 internal sealed class MikroApiKanal : MikroKanal
 {
-    private static readonly CultureInfo Tr = CultureInfo.InvariantCulture;
+    private static readonly CultureInfo Inv = CultureInfo.InvariantCulture;
 
     private readonly Ayarlar _ayar;
     private readonly HttpClient _http = new() { Timeout = TimeSpan.FromMinutes(3) };
@@ -33,7 +33,7 @@ internal sealed class MikroApiKanal : MikroKanal
     /// does not end up with "//".
     /// </summary>
     private string Taban => ((_ayar.MikroApiAdres.Trim() != "" ? _ayar.MikroApiAdres.Trim() : "http://localhost:8094").TrimEnd('/')) + "/Api/APIMethods/";
-    private static string Tarih(DateTime t) => t.ToString("dd.MM.yyyy", Tr);
+    private static string Tarih(DateTime t) => t.ToString("dd.MM.yyyy", Inv);
 
     public override void Dene() => Oku("SELECT 1 AS n");
 
@@ -127,8 +127,8 @@ internal sealed class MikroApiKanal : MikroKanal
             ["cha_tarihi"] = Tarih(y.Tarih), ["cha_kod"] = y.CariKod, ["cha_cari_cins"] = 0,
             ["cha_d_cins"] = 0, ["cha_d_kur"] = 1, ["cha_d_kurtar"] = "",
             ["cha_kasa_hizmet"] = 4, ["cha_kasa_hizkod"] = y.KasaKod,
-            ["cha_meblag"] = y.Tutar.ToString(Tr),
-            ["cha_aciklama"] = Kirp(y.Aciklama, 254), ["cha_vade"] = y.Tarih.ToString("yyyyMMdd", Tr),
+            ["cha_meblag"] = y.Tutar.ToString(Inv),
+            ["cha_aciklama"] = Kirp(y.Aciklama, 254), ["cha_vade"] = y.Tarih.ToString("yyyyMMdd", Inv),
         };
         Cagir("TahsilatTediyeKaydetV2", new Dictionary<string, object?> { ["evraklar"] = new[] { Evrak(y.Aciklama, new[] { satir }) } });
     }
@@ -179,14 +179,14 @@ internal sealed class MikroApiKanal : MikroKanal
         // The day is read from the local clock each time a call is made, so a request built just
         // after midnight already carries the next day's password. For day 2024-03-05 and password
         // abc, the hashed text is "2024-03-05 abc".
-        var ham = DateTime.Now.ToString("yyyy-MM-dd", Tr) + " " + _ayar.MikroSifre;
+        var ham = DateTime.Now.ToString("yyyy-MM-dd", Inv) + " " + _ayar.MikroSifre;
         return Convert.ToHexString(MD5.HashData(Encoding.UTF8.GetBytes(ham))).ToLowerInvariant();
     }
 
     private JsonElement Cagir(string uc, Dictionary<string, object?> veri, bool ustDuzey = false)
     {
         // When no working year is configured, the current calendar year is used.
-        var yil = _ayar.MikroCalismaYili.Trim() != "" ? _ayar.MikroCalismaYili.Trim() : DateTime.Now.Year.ToString(Tr);
+        var yil = _ayar.MikroCalismaYili.Trim() != "" ? _ayar.MikroCalismaYili.Trim() : DateTime.Now.Year.ToString(Inv);
         var mikro = new Dictionary<string, object?>
         {
             ["ApiKey"] = _ayar.MikroApiAnahtari, ["CalismaYili"] = yil, ["FirmaKodu"] = _ayar.MikroFirmaKodu,
@@ -281,11 +281,11 @@ internal sealed class MikroApiKanal : MikroKanal
         null or DBNull => "NULL",
         string s => "N'" + s.Replace("'", "''") + "'",
         bool b => b ? "1" : "0",
-        DateTime t => "'" + t.ToString("yyyyMMdd HH:mm:ss", Tr) + "'",
+        DateTime t => "'" + t.ToString("yyyyMMdd HH:mm:ss", Inv) + "'",
         Guid g => "'" + g + "'",
-        int or long or short or byte => Convert.ToString(v, Tr)!,
-        decimal or double or float => Convert.ToDecimal(v, Tr).ToString(Tr),
-        _ => "N'" + (Convert.ToString(v, Tr) ?? "").Replace("'", "''") + "'",
+        int or long or short or byte => Convert.ToString(v, Inv)!,
+        decimal or double or float => Convert.ToDecimal(v, Inv).ToString(Inv),
+        _ => "N'" + (Convert.ToString(v, Inv) ?? "").Replace("'", "''") + "'",
     };
 
     public override void Dispose() => _http.Dispose();

@@ -110,12 +110,12 @@ internal sealed class MikroDbKanal : MikroKanal
             a["cari_EftHesapNum"] = a["cari_EftHesapNum1"] = a["cari_EftHesapNum2"] = 1;
             Ekle(c, t, "CARI_HESAPLAR", a);
 
-            var ad = Ortak(c, t, "adr", AdresDosya);
+            var adr = Ortak(c, t, "adr", AdresDosya);
             // Address number 1 matches the invoice and shipping address numbers set on the account
             // above.
-            ad["adr_cari_kod"] = y.Kod; ad["adr_adres_no"] = 1; ad["adr_cadde"] = y.Adres;
-            ad["adr_ilce"] = y.Ilce; ad["adr_il"] = y.Il; ad["adr_ulke"] = "TÜRKİYE"; ad["adr_tel_no1"] = y.Tel;
-            Ekle(c, t, "CARI_HESAP_ADRESLERI", ad);
+            adr["adr_cari_kod"] = y.Kod; adr["adr_adres_no"] = 1; adr["adr_cadde"] = y.Adres;
+            adr["adr_ilce"] = y.Ilce; adr["adr_il"] = y.Il; adr["adr_ulke"] = "TÜRKİYE"; adr["adr_tel_no1"] = y.Tel;
+            Ekle(c, t, "CARI_HESAP_ADRESLERI", adr);
         });
     }
 
@@ -214,9 +214,9 @@ internal sealed class MikroDbKanal : MikroKanal
                 Ekle(c, t, "STOK_HAREKETLERI", a);
             }
 
-            var ai = Ortak(c, t, "ebh", EbelgeDosya);
-            ai["ebh_hareket_tipi"] = 1; ai["ebh_related_uid"] = uid;
-            Ekle(c, t, "EBELGE_EVRAK_HAREKETLERI", ai);
+            var ebh = Ortak(c, t, "ebh", EbelgeDosya);
+            ebh["ebh_hareket_tipi"] = 1; ebh["ebh_related_uid"] = uid;
+            Ekle(c, t, "EBELGE_EVRAK_HAREKETLERI", ebh);
         });
     }
 
