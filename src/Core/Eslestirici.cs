@@ -24,7 +24,7 @@ public sealed class Eslestirici
         public DateTime SonTamBakiye { get; set; }
     }
 
-    private static string DurumDosyasi => Path.Combine(Ayarlar.Dizin, "ozetler.json");
+    private static string OzetDosyasi => Path.Combine(Ayarlar.Dizin, "ozetler.json");
 
     /// <summary>Bir çalışma turu. Hata olsa bile tur sonucunu siteye bildirir.</summary>
     public async Task<TurSonucu> Calistir(CancellationToken iptal)
@@ -541,10 +541,10 @@ public sealed class Eslestirici
     {
         try
         {
-            if (File.Exists(DurumDosyasi))
+            if (File.Exists(OzetDosyasi))
             {
                 // A file holding the JSON null gives a fresh state rather than null.
-                return System.Text.Json.JsonSerializer.Deserialize<Ozetler>(File.ReadAllText(DurumDosyasi)) ?? new Ozetler();
+                return System.Text.Json.JsonSerializer.Deserialize<Ozetler>(File.ReadAllText(OzetDosyasi)) ?? new Ozetler();
             }
         }
         catch (Exception ex) when (ex is IOException or System.Text.Json.JsonException)
@@ -559,14 +559,14 @@ public sealed class Eslestirici
         Directory.CreateDirectory(Ayarlar.Dizin);
         // Written to a temporary file and then moved over the old one, so an interruption never
         // leaves a half-written digest file.
-        File.WriteAllText(DurumDosyasi + ".tmp", System.Text.Json.JsonSerializer.Serialize(ozet));
-        File.Move(DurumDosyasi + ".tmp", DurumDosyasi, true);
+        File.WriteAllText(OzetDosyasi + ".tmp", System.Text.Json.JsonSerializer.Serialize(ozet));
+        File.Move(OzetDosyasi + ".tmp", OzetDosyasi, true);
     }
 
     /// <summary>Eşleme değiştikten sonra 24 saat beklemeden göndermek için.</summary>
     public static void OzetleriSifirla()
     {
         // Deleting the file makes the next round a full send for both stock and balances.
-        try { File.Delete(DurumDosyasi); } catch (IOException) { }
+        try { File.Delete(OzetDosyasi); } catch (IOException) { }
     }
 }

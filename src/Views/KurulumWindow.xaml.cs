@@ -296,13 +296,11 @@ public partial class KurulumWindow : Window
                     _ayar.Veritabani = apiKimlik;
                     ApiSonuc.Text = "Bağlanılıyor...";
                     ApiSonuc.Foreground = System.Windows.Media.Brushes.Gray;
-                    // The settings object is captured in a local for the background lambda. The
-                    // connection test then runs off the UI thread and the window stays responsive
+                    // The connection test runs off the UI thread, so the window stays responsive
                     // while it waits.
-                    var deneme = _ayar;
                     await Task.Run(() =>
                     {
-                        using var a = AdaptorKatalogu.Olustur(deneme);
+                        using var a = AdaptorKatalogu.Olustur(_ayar);
                         a.Dene();
                     });
                     ApiSonuc.Text = "✓ Mikro API'ye bağlanıldı.";

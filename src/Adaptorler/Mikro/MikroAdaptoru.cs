@@ -262,9 +262,7 @@ public sealed class MikroAdaptoru : IMuhasebeAdaptoru, IDisposable
     /// <summary>Web'deki depo adı Mikro'da yoksa eklemek şart: sessizce 1. depoya düşmek hatalı stok hareketine yol açabilirdi.</summary>
     private int DepoZorunlu(string ad)
     {
-        var depolar = DepoListesi();
-        var p = DepoAra(depolar, ad);
-        return p ?? throw new BaglantiHatasi($"Mikro'da '{ad}' adlı depo yok. Sitedeki depo kodunu Mikro'daki depo adıyla (ya da numarasıyla) aynı yapın.");
+        return DepoAra(DepoListesi(), ad) ?? throw new BaglantiHatasi($"Mikro'da '{ad}' adlı depo yok. Sitedeki depo kodunu Mikro'daki depo adıyla (ya da numarasıyla) aynı yapın.");
     }
 
     /// <summary>Belge satırı: satır tutarı ve KDV tutarı hesaplanır.</summary>

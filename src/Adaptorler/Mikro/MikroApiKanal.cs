@@ -239,7 +239,7 @@ internal sealed class MikroApiKanal : MikroKanal
             if (mesaj == "") mesaj = Kirp(ham.Trim(), 200);
             // A 401, either in the HTTP status or in the body, gets its own message, because it
             // points to the credentials or licence rather than the request.
-            if (yanit.StatusCode == HttpStatusCode.Unauthorized || (int)altDurum == 401)
+            if (yanit.StatusCode == HttpStatusCode.Unauthorized || altDurum == HttpStatusCode.Unauthorized)
                 throw new BaglantiHatasi("Mikro API isteği reddetti (lisans, API anahtarı, kullanıcı ya da şifre): " + mesaj);
             throw new BaglantiHatasi($"Mikro API ({uc}): " + mesaj);
         }
