@@ -260,10 +260,8 @@ public sealed class MikroAdaptoru : IMuhasebeAdaptoru, IDisposable
     }
 
     /// <summary>Web'deki depo adı Mikro'da yoksa eklemek şart: sessizce 1. depoya düşmek hatalı stok hareketine yol açabilirdi.</summary>
-    private int DepoZorunlu(string ad)
-    {
-        return DepoAra(DepoListesi(), ad) ?? throw new BaglantiHatasi($"Mikro'da '{ad}' adlı depo yok. Sitedeki depo kodunu Mikro'daki depo adıyla (ya da numarasıyla) aynı yapın.");
-    }
+    private int DepoZorunlu(string ad) => DepoAra(DepoListesi(), ad)
+        ?? throw new BaglantiHatasi($"Mikro'da '{ad}' adlı depo yok. Sitedeki depo kodunu Mikro'daki depo adıyla (ya da numarasıyla) aynı yapın.");
 
     /// <summary>Belge satırı: satır tutarı ve KDV tutarı hesaplanır.</summary>
     private BelgeSatiri SatirHesapla(Stok stok, decimal miktar, decimal netFiyat, decimal kdvOrani)
